@@ -34,3 +34,10 @@ public sealed class MailboxAuthenticationException : InvalidOperationException
         };
     }
 }
+
+public enum MailboxAuthenticationFailure
+{
+    PasswordRequired,
+    PasswordRejected,
+    SessionExpired
+}
