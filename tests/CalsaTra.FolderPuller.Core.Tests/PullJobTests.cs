@@ -5,6 +5,7 @@ using CalsaTra.FolderPuller.Core.Services;
 namespace CalsaTra.FolderPuller.Core.Tests;
 
 /// <summary>The pull jobs, through FolderPullerService as the app builds it, against the device stand-in.</summary>
+[Collection("OcrTrial")]
 public sealed class PullJobTests
 {
     private static FolderPullerService Service(FujiXeroxMailboxClient? legacyClient = null)

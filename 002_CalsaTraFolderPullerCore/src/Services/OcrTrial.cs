@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
 
@@ -38,6 +39,57 @@ public static class OcrTrial
             try { return new FileStream(lockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
             catch (IOException) when (attempt < 300) { await Task.Delay(100, token); }
         }
+    }
+
+    /// <summary>
+    /// Installs a .boxocr pack: each component of its components.json is taken from the pack or
+    /// from this library's own resources into a staging folder and checked against its SHA-256.
+    /// Only a pack whose every component matches replaces the runtime; "ready" is written last.
+    /// </summary>
+    public static async Task InstallAsync(string pack)
+    {
+        var staging = Runtime + ".staging";
+        if (Directory.Exists(staging)) Directory.Delete(staging, true);
+        Directory.CreateDirectory(staging);
+        try
+        {
+            using (var archive = ZipFile.OpenRead(pack))
+            {
+                var list = archive.GetEntry("components.json") ?? throw new InvalidDataException("OCR 팩에 구성 목록이 없습니다.");
+                Component[] components;
+                await using (var stream = list.Open())
+                    components = await JsonSerializer.DeserializeAsync<Component[]>(stream).ConfigureAwait(false) ?? [];
+                foreach (var component in components)
+                {
+                    var target = Path.Combine(staging, component.target);
+                    Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                    if (component.kind == "pack")
+                    {
+                        // ExtractToFile keeps the entry's Unix permissions, so the runtime stays executable.
+                        (archive.GetEntry(component.name) ?? throw new InvalidDataException("OCR 팩 구성 요소가 없습니다: " + component.name))
+                            .ExtractToFile(target, true);
+                    }
+                    else
+                    {
+                        await using var resource = Resource(component.name) ?? throw new InvalidDataException("OCR 구성 요소를 찾을 수 없습니다: " + component.name);
+                        await using var output = File.Create(target);
+                        await resource.CopyToAsync(output).ConfigureAwait(false);
+                    }
+                    await using var written = File.OpenRead(target);
+                    var hash = Convert.ToHexString(await SHA256.HashDataAsync(written).ConfigureAwait(false));
+                    if (!hash.Equals(component.sha256, StringComparison.OrdinalIgnoreCase))
+                        throw new InvalidDataException("OCR 팩이 손상되었거나 변경되었습니다: " + component.name);
+                }
+            }
+            if (Directory.Exists(Runtime)) Directory.Delete(Runtime, true);
+            Directory.Move(staging, Runtime);
+            await File.WriteAllTextAsync(Path.Combine(Runtime, "ready"), DateTime.UtcNow.ToString("O")).ConfigureAwait(false);
+        }
+        finally
+        {
+            if (Directory.Exists(staging)) Directory.Delete(staging, true);
+        }
+        Resume();
     }
 
     public static async Task EnqueueAsync(string path)
