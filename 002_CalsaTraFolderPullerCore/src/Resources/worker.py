@@ -85,7 +85,7 @@ def process(job, lock_path):
         return
     temp = os.path.join(os.path.dirname(path), "." + os.path.basename(path) + ".ocr.tmp")
     try:
-        ocrmypdf.ocr(path, temp, language=["kor", "eng"], skip_text=True, progress_bar=False)
+        ocrmypdf.ocr(path, temp, language=["kor", "eng"], skip_text=True, progress_bar=False, use_threads=True)
         with replace_lock(lock_path):
             if os.path.exists(path) and sha256(path) == expected:
                 os.replace(temp, path)
