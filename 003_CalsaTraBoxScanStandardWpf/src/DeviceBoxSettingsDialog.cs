@@ -93,7 +93,7 @@ public partial class DeviceBoxSettingsDialog : Window
 
             // When the device asks for a password, the checkbox is turned on so the user can type
             // one and try again.
-            if (result.PasswordRequired)
+            if (result.RequiresPassword)
             {
                 UsePasswordCheckBox.IsChecked = true;
                 UpdatePasswordState();

@@ -695,6 +695,105 @@ public partial class MainWindow : Window
 		}
 	}
 
+	/// <summary>
+	/// Automatic import: one cycle every PollIntervalSeconds until Stop cancels it. A failed cycle is
+	/// shown and the next one still runs; an authentication failure stops the loop, since every
+	/// later cycle would fail the same way until the password is entered.
+	/// </summary>
+	private async Task StartMonitoringAsync()
+	{
+		if (_watchCts != null)
+		{
+			return;
+		}
+		if (IsDeviceConfigurationMissing())
+		{
+			ShowInitialConfigurationRequiredState();
+			return;
+		}
+		if (!EnsureDemoCollectionAllowed())
+		{
+			return;
+		}
+		using CancellationTokenSource watchCts = new CancellationTokenSource();
+		_watchCts = watchCts;
+		SetRunningState(running: true);
+		try
+		{
+			while (!watchCts.IsCancellationRequested && EnsureDemoCollectionAllowed())
+			{
+				int pollIntervalSeconds = 30;
+				try
+				{
+					PullerSettings settings = ReadSettings();
+					SaveSettings(settings);
+					pollIntervalSeconds = settings.PollIntervalSeconds;
+					SetAutoImportRunningStatus(settings);
+					await ApplyMultiPcOptimizationDelayAsync(settings, watchCts.Token);
+					settings = await ResolveSettingsForImportAsync(settings, watchCts.Token);
+					IReadOnlyList<DownloadRecord> downloaded = await RunQueuedImportAsync(settings, "자동 가져오기", watchCts.Token);
+					PersistCredentialIfRequested(settings);
+					await RefreshRecentDocumentsAsync(settings);
+					MarkLastCheck();
+					SetAutoImportRunningStatus(settings);
+					if (downloaded.Count > 0)
+					{
+						SetFooter($"{downloaded.Count}개 문서를 가져왔습니다. {settings.PollIntervalSeconds}초 뒤 다시 확인합니다.");
+					}
+				}
+				catch (OperationCanceledException) when (watchCts.IsCancellationRequested)
+				{
+					break;
+				}
+				catch (Exception ex) when (ex is MailboxAuthenticationException || ex is BoxAppException { RequiresAuthentication: true })
+				{
+					// The stop message reads the password box before HandleAuthenticationRequired
+					// checks "use password".
+					string stopMessage = BuildAuthenticationStopMessage();
+					HandleAuthenticationRequired(ex.Message);
+					SetFooter(stopMessage + " " + LogSanitizer.Sanitize(ex.Message));
+					return;
+				}
+				catch (Exception ex)
+				{
+					SetStatus("자동 가져오기 오류", "#C62828", "#FDECEC");
+					SetFooter("자동 가져오기 실패, 다음 주기에 다시 시도합니다: " + LogSanitizer.Sanitize(ex.Message) + (BuildIdentity.IsCompatibilityBuild ? (" " + GetBoxAppDiagnosticHint()) : ""));
+				}
+				try
+				{
+					await Task.Delay(TimeSpan.FromSeconds(pollIntervalSeconds), watchCts.Token);
+				}
+				catch (OperationCanceledException)
+				{
+					break;
+				}
+			}
+			if (watchCts.IsCancellationRequested)
+			{
+				SetStatus("대기 중", "#667085", "#F2F4F7");
+				SetFooter("자동 가져오기를 중지했습니다.");
+			}
+		}
+		finally
+		{
+			_watchCts = null;
+			SetRunningState(running: false);
+		}
+	}
+
+	private static T FindVisualParent<T>(DependencyObject child) where T : DependencyObject
+	{
+		// Walks up the visual tree from the clicked element; null when no ancestor is a T.
+		for (DependencyObject current = child; current != null; current = (current is Visual || current is System.Windows.Media.Media3D.Visual3D) ? VisualTreeHelper.GetParent(current) : LogicalTreeHelper.GetParent(current))
+		{
+			if (current is T found)
+			{
+				return found;
+			}
+		}
+		return null;
+	}
+
 	private async Task ApplyMultiPcOptimizationDelayAsync(PullerSettings settings, CancellationToken token)
 	{
 		if (settings.MultiPcOptimizationEnabled)
@@ -1423,7 +1522,7 @@ public partial class MainWindow : Window
 				string processPath = Environment.ProcessPath;
 				if (!string.IsNullOrWhiteSpace(processPath))
 				{
-					_notifyIconImage = Icon.ExtractAssociatedIcon(processPath);
+					_notifyIconImage = System.Drawing.Icon.ExtractAssociatedIcon(processPath);
 				}
 			}
 			catch
