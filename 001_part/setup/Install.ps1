@@ -44,7 +44,8 @@ try {
     }
 
     New-Item -ItemType Directory -Force -Path $installDir | Out-Null
-    Expand-Archive -LiteralPath $Payload -DestinationPath $installDir -Force
+    try { Expand-Archive -LiteralPath $Payload -DestinationPath $installDir -Force }
+    catch { throw "설치 파일 $(Split-Path -Leaf $Payload)을(를) 풀지 못했습니다. $($_.Exception.Message)".Trim() }
     foreach ($script in 'Uninstall.ps1', 'R5Maintenance.ps1') {
         Copy-Item -LiteralPath (Join-Path $PSScriptRoot $script) -Destination $installDir -Force
     }
