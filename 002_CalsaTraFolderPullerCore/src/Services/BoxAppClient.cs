@@ -128,8 +128,8 @@ public sealed class BoxAppClient : IDisposable
         }, cancellationToken);
 
     /// <summary>
-    /// Streams into a .tmp file and replaces the destination only after a non-empty download, as
-    /// the CentreWare client does.
+    /// Streams into a .tmp file and replaces the destination only after a non-empty download, by
+    /// the CentreWare client's rules.
     /// </summary>
     public async Task<long> DownloadAsync(
         PullerSettings settings,
@@ -138,20 +138,13 @@ public sealed class BoxAppClient : IDisposable
         string destinationPath,
         CancellationToken cancellationToken = default)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(destinationPath)!);
-        var tmpPath = destinationPath + ".tmp";
-        File.Delete(tmpPath);
+        var tmpPath = FujiXeroxMailboxClient.PrepareDownload(destinationPath);
         using var request = CreateRequest(HttpMethod.Get, downloadUri.ToString(), settings);
         request.Headers.Referrer = referrer;
         using var response = await SendAsync(request, "Download", cancellationToken, HttpCompletionOption.ResponseHeadersRead);
         if (!response.IsSuccessStatusCode)
             throw new BoxAppException(ErrorCodeFor(response.StatusCode), settings.MailboxNumber, null, (int)response.StatusCode);
-        await using (var output = File.Create(tmpPath))
-            await response.Content.CopyToAsync(output, cancellationToken);
-        var fileSize = new FileInfo(tmpPath).Length;
-        if (fileSize == 0) throw new InvalidOperationException("다운로드된 파일 크기가 0입니다.");
-        File.Move(tmpPath, destinationPath, true);
-        return fileSize;
+        return await FujiXeroxMailboxClient.SaveDownloadAsync(response.Content, tmpPath, destinationPath, cancellationToken);
     }
 
     public void ResetSession() => _state.ClearAll();

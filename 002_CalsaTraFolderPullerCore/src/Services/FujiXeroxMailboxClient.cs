@@ -177,15 +177,7 @@ public sealed class FujiXeroxMailboxClient : IDisposable
         string destinationPath,
         CancellationToken cancellationToken = default)
     {
-        // Path.GetDirectoryName is null for a root path, so destinationPath must include a
-        // directory.
-        Directory.CreateDirectory(Path.GetDirectoryName(destinationPath)!);
-
-        var tmpPath = destinationPath + ".tmp";
-        if (File.Exists(tmpPath))
-        {
-            File.Delete(tmpPath);
-        }
+        var tmpPath = PrepareDownload(destinationPath);
 
         using var request = CreateRequest(HttpMethod.Get, downloadUri.ToString(), settings);
         request.Headers.Referrer = referrer;
@@ -196,7 +188,35 @@ public sealed class FujiXeroxMailboxClient : IDisposable
                 $"PDF 다운로드에 실패했습니다. 복합기 응답: HTTP {(int)response.StatusCode} {response.ReasonPhrase}");
         }
 
-        await using (var input = await response.Content.ReadAsStreamAsync(cancellationToken))
+        return await SaveDownloadAsync(response.Content, tmpPath, destinationPath, cancellationToken);
+    }
+
+    /// <summary>
+    /// Makes the destination's folder and removes a .tmp left by an earlier attempt, before the
+    /// request is sent, and returns the .tmp path. The Box App client downloads by the same rules.
+    /// </summary>
+    internal static string PrepareDownload(string destinationPath)
+    {
+        // Path.GetDirectoryName is null for a root path, so destinationPath must include a
+        // directory.
+        Directory.CreateDirectory(Path.GetDirectoryName(destinationPath)!);
+
+        var tmpPath = destinationPath + ".tmp";
+        if (File.Exists(tmpPath))
+        {
+            File.Delete(tmpPath);
+        }
+
+        return tmpPath;
+    }
+
+    /// <summary>
+    /// Streams a successful response into the .tmp file and moves it over the destination only
+    /// when it is not empty.
+    /// </summary>
+    internal static async Task<long> SaveDownloadAsync(HttpContent content, string tmpPath, string destinationPath, CancellationToken cancellationToken)
+    {
+        await using (var input = await content.ReadAsStreamAsync(cancellationToken))
         await using (var output = File.Create(tmpPath))
         {
             await input.CopyToAsync(output, cancellationToken);
