@@ -720,7 +720,7 @@ public partial class MainWindow : Window
 		SetRunningState(running: true);
 		try
 		{
-			while (!watchCts.IsCancellationRequested && EnsureDemoCollectionAllowed())
+			while (!watchCts.IsCancellationRequested)
 			{
 				int pollIntervalSeconds = 30;
 				try
@@ -764,6 +764,11 @@ public partial class MainWindow : Window
 					await Task.Delay(TimeSpan.FromSeconds(pollIntervalSeconds), watchCts.Token);
 				}
 				catch (OperationCanceledException)
+				{
+					break;
+				}
+				// The trial is checked again before every later cycle; an expired trial stops the loop.
+				if (!EnsureDemoCollectionAllowed())
 				{
 					break;
 				}
