@@ -25,7 +25,7 @@ public static class DeviceStandIn
             .OrderBy(file => file.Name, StringComparer.Ordinal)
             .ToArray();
 
-        public FileInfo? File(int number) => number >= 1 && number <= Files().Length ? Files()[number - 1] : null;
+        public FileInfo? File(int number) => Files().ElementAtOrDefault(number - 1);
     }
 
     public static WebApplication Build(string[] args)
