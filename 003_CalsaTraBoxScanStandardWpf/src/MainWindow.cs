@@ -449,9 +449,9 @@ public partial class MainWindow : Window
 		DeviceBoxSettingsDialog deviceBoxSettingsDialog = new DeviceBoxSettingsDialog(DeviceIpTextBox.Text.Trim(), num, UsePasswordCheckBox.IsChecked == true, PasswordInputBox.Password, RememberPasswordCheckBox.IsChecked == true, SaveFolderTextBox.Text.Trim(), async delegate(DeviceBoxSettingsRequest request, CancellationToken token)
 		{
 			BeginBoxAppDiagnosticOperation("DeviceSettings");
-			PullerSettings candidate2 = CreateSettingsFromDeviceRequest(request);
 			try
 			{
+				PullerSettings candidate2 = CreateSettingsFromDeviceRequest(request);
 				MailboxListResult result = await _pullerService.GetDocumentsAsync(candidate2, token);
 				// These captures are filled only when validation inside the dialog succeeds. Both
 				// must be set, together with AppliedSettings, before anything is applied.
@@ -950,7 +950,7 @@ public partial class MainWindow : Window
 		// into the box would fail validation.
 		if (usePassword && string.IsNullOrWhiteSpace(PasswordInputBox.Password) && RememberPasswordCheckBox.IsChecked == true)
 		{
-			TryRestoreSavedCredential(text, result);
+			TryRestoreSavedCredential(NormalizeDeviceHost(text), result);
 		}
 		if (usePassword && string.IsNullOrWhiteSpace(PasswordInputBox.Password))
 		{
