@@ -138,9 +138,10 @@ public static class DeviceStandIn
         {
             if (box.Protected && (box.Hash.Length == 0 || body.HashValue != box.Hash))
                 return Results.Json(new { Result = "AUTH_REQUIRED" }, statusCode: 401);
-            var links = body.FileNums.Where(doc => box.File(doc) is not null).Select(doc => new
+            var files = box.Files();
+            var links = body.FileNums.Where(doc => doc >= 1 && doc <= files.Length).Select(doc => new
             {
-                FileName = box.File(doc)!.Name,
+                FileName = files[doc - 1].Name,
                 FileLink = $"/box/{box.Number}/{doc}.{Extension(body.Format)}"
             }).ToList();
             return links.Count == 0 ? Results.NotFound() : Results.Json(new { Result = "OK", RetrievalLinks = links });
@@ -154,10 +155,11 @@ public static class DeviceStandIn
     /// <summary>The list page's script arrays, as MailboxHtmlParser reads them.</summary>
     private static string ListPage(Box box, string token)
     {
-        var rows = box.Files().Select((file, index) =>
+        var files = box.Files();
+        var rows = files.Select((file, index) =>
             $"[{index + 1},'{file.LastWriteTime:yyyy/MM/dd HH:mm}',0,1,0,'{WebUtility.HtmlEncode(Path.GetFileNameWithoutExtension(file.Name))}',0,0,0]");
         return "<html><head><meta charset=\"utf-8\"></head><body><script>\n"
-            + $"var box=[{box.Number},'{token}','DD',{box.Files().Length},'{WebUtility.HtmlEncode(box.Name)}'];\n"
+            + $"var box=[{box.Number},'{token}','DD',{files.Length},'{WebUtility.HtmlEncode(box.Name)}'];\n"
             + "var cmp=['MH','MMR','JPEG'];\nvar job=['Scan','Fax'];\n"
             + "var fmt=[['PDF','PDF'],['TIFF / JPEG','TIFJPG'],['DocuWorks','XDW'],['XPS','XPS']];\n"
             + "var doc=[" + string.Join(",\n", rows) + "];\n</script></body></html>";
