@@ -37,6 +37,8 @@ public partial class DeviceBoxSettingsDialog : Window
         RememberPasswordCheckBox.IsChecked = usePassword && rememberPassword;
         UpdatePasswordState();
 
+        // Closing the window another way (Alt+F4) cancels a running validation too.
+        Closed += (_, _) => _validationCts?.Cancel();
         Loaded += (_, _) =>
         {
             DeviceIpTextBox.Focus();
@@ -82,6 +84,9 @@ public partial class DeviceBoxSettingsDialog : Window
         try
         {
             var result = await _validator(request, _validationCts.Token);
+            // A Cancel or timeout that came while the validator ran wins over its result, because
+            // Cancel has already closed the dialog.
+            _validationCts.Token.ThrowIfCancellationRequested();
             if (result.Success)
             {
                 // Only settings the validator accepted are exposed, and only after a successful
