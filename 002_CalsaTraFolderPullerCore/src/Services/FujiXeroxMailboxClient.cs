@@ -85,7 +85,7 @@ public sealed class FujiXeroxMailboxClient : IDisposable
             {
                 // 이 후보는 응답이 없어 실패했습니다. 다음 후보 URL을 시도합니다.
             }
-            catch
+            catch when (!cancellationToken.IsCancellationRequested)
             {
                 // 이 후보는 연결할 수 없었습니다. 다음 후보 URL을 시도합니다.
             }
